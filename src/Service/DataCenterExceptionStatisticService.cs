@@ -1,0 +1,44 @@
+using Valrelio.ScheduledTaskSystem.Model.Entity.JAKMS_New;
+using Valrelio.ScheduledTaskSystem.Repository;
+using Valrelio.ScheduledTaskSystem.Repository.IRepository;
+using Microsoft.Extensions.Logging;
+
+namespace Valrelio.ScheduledTaskSystem.Service.Service
+{
+    public class DataCenterExceptionStatisticService : Valrelio.ScheduledTaskSystem.Service.IService.IDataCenterExceptionStatisticService
+    {
+        private readonly ILogger<DataCenterExceptionStatisticService> _logger;
+        private readonly StoreDbContext _dbContext;
+
+        public DataCenterExceptionStatisticService(ILogger<DataCenterExceptionStatisticService> logger, StoreDbContext dbContext)
+        {
+            _logger = logger;
+            _dbContext = dbContext;
+        }
+
+        public async Task ExceptionStatistic()
+        {
+            try
+            {
+                //统计昨天数据
+                var startTime = DateTime.Now.AddDays(-1).Date;
+                //查询是否统计过
+                var res = await _dbContext.DataCenterErrorStatistic.GetFirstAsync(d => d.StatisticDate == startTime);
+                //统计昨天接口未返回次数
+                int res2 = await _dbContext.ExceptionLog.CountAsync(e => e.Message.Trim() == "接口未返回数据" && e.CreateTime >= startTime && e.CreateTime < startTime.AddDays(1));
+                if (res != null)
+                {
+                    //更新数据
+                    res.ErrorCount = res2;
+                    res.UpdateTime = DateTime.Now;
+                }
+                await _dbContext.DataCenterErrorStatistic.InsertOrUpdateAsync(res ?? new DataCenterErrorStatistic { StatisticDate = startTime, ErrorCount = res2, CreateTime = DateTime.Now });
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+
+        }
+    }
+}

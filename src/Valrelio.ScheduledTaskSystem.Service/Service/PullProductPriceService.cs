@@ -1,0 +1,167 @@
+using Common;
+using Common.Extension;
+using ZenleDor.DataCenter.HttpApi.IApi;
+using ZenleDor.DataCenter.Model;
+using Valrelio.ElasticSearch.Model;
+using Valrelio.ScheduledTaskSystem.Model.Entity.JAKMS_New;
+using Valrelio.ScheduledTaskSystem.Model.Enum;
+using Valrelio.ScheduledTaskSystem.Repository.IRepository;
+using Valrelio.ScheduledTaskSystem.Service.IService;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using Nest;
+using ServiceStack;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+
+namespace Valrelio.ScheduledTaskSystem.Service.Service
+{
+    public class PullProductPriceService : IPullProductPriceService
+    {
+        private readonly ILogger<PullProductPriceService> _logger;
+        private readonly ElasticClient _elasticSearchClient;
+        private readonly IPriceApi _priceApi;
+        private readonly IProductPriceRepository _productPriceRepository;
+        private readonly ICommonService _commonService;
+        private readonly IHttpContextAccessor _httpContextAccessor;
+
+        public PullProductPriceService(ILogger<PullProductPriceService> logger,
+            ElasticClient elasticSearchClient,
+            IPriceApi priceApi,
+            IProductPriceRepository productPriceRepository,
+            IHttpContextAccessor httpContextAccessor,
+            ICommonService commonService)
+        {
+            _logger = logger;
+            _elasticSearchClient = elasticSearchClient;
+            _priceApi = priceApi;
+            _productPriceRepository = productPriceRepository;
+            _httpContextAccessor = httpContextAccessor;
+            _commonService = commonService;
+        }
+
+        public async Task PullProductPrice()
+        {
+            try
+            {
+
+                Setting setting = await _commonService.GetSettingAsync();
+
+                string filteredBrands = setting.FilteredBrands;
+                List<int> filteredBrandList = new List<int>();
+                if (!filteredBrands.IsEmptyVal())
+                {
+                    filteredBrandList = filteredBrands.Split(',').Select(a => a.ToInt()).ToList();
+                }
+                decimal grossMargin = setting.GrossMargin.ToDecimal();
+                int? lastID = 0;
+                int limit = 100;
+                StockPriceParam param = new StockPriceParam();
+                bool flag = true;
+                while (flag)
+                {
+                    param.LastID = lastID.GetValueOrDefault();
+                    param.Limit = limit;
+                    StockPriceListDto priceList = await _priceApi.GetStockPriceV2Async(param);
+                    if (priceList == null)
+                    {
+                        return;
+                    }
+                    if (priceList.StockPriceArray.IsNullOrEmpty())
+                    {
+                        flag = false;
+                        continue;
+                    }
+                    List<ProductPriceIndex> priceIndexList = new List<ProductPriceIndex>();
+                    lastID = priceList.LastID;
+                    var prices = priceList.StockPriceArray;
+
+                    var pids = prices.Select(a => a.PID.GetValueOrDefault()).ToList();
+                    var priceFilterList = await _productPriceRepository.GetPriceFilterListByProductIds(pids);
+                    prices.ForEach(aaa =>
+                    {
+                        if (filteredBrandList.Contains(aaa.MFGID.ToInt()))
+                        {
+                            return;
+                        }
+                        ProductPriceIndex priceIndex = new ProductPriceIndex();
+                        priceIndex.ID_Distributor = (aaa.PID.ToString() + "_New");
+                        priceIndex.ProductID = aaa.PID.GetValueOrDefault();
+                        priceIndex.Distributor = "New";
+                        priceIndex.PartNo = aaa.MFGPartNo;//原厂料号映射PartNo
+                        priceIndex.MFG = aaa.MFG;
+                        priceIndex.MFGID = aaa.MFGID;
+                        priceIndex.MallQty = aaa.Stock;
+                        priceIndex.Currency = !string.IsNullOrEmpty(aaa.Currency)
+                           ? aaa.Currency
+                           : Model.Enum.Currency.USD.ToString();
+
+                        priceIndex.CreateTime = DateTime.Now;
+                        priceIndex.IsEnabled = !priceFilterList.Exists(x => x.ProductID == aaa.PID);
+                        var t = priceIndex.GetType();
+                        if (!aaa.StepPrice.IsNullOrEmpty())
+                        {
+                            decimal? lastPrice = 0;
+                            Random rnd = new Random(Guid.NewGuid().GetHashCode());
+                            decimal cNum = rnd.Next(4, 6);
+                            decimal OFFSET_RATE = cNum / 100;
+                            for (int i = 0; i < aaa.StepPrice.Count; i++)
+                            {
+                                if (i < 8)
+                                {
+                                    decimal? cPrice = 0;
+                                    t.GetProperty("Qty" + (i + 1).ToString()).SetValue(priceIndex, aaa.StepPrice[i].Qty);
+                                    // 应用毛利率到原价格，然后应用偏移率
+                                    cPrice = decimal.Round(
+                                        aaa.StepPrice[i].Price.ToDecimal() * (1 + grossMargin),
+                                        5, MidpointRounding.AwayFromZero);
+
+                                    if (cPrice == lastPrice)
+                                    {
+                                        // 应用偏移率
+                                        cPrice = decimal.Round(
+                                            cPrice.Value / (1 + OFFSET_RATE),
+                                            5, MidpointRounding.AwayFromZero);
+                                    }
+                                    t.GetProperty("Price" + (i + 1).ToString()).SetValue(priceIndex, cPrice);
+                                    lastPrice = cPrice;
+                                }
+                            }
+                        }
+                        priceIndexList.Add(priceIndex);
+                    });
+                    if (!priceIndexList.IsNullOrEmpty())
+                    {
+                        await _elasticSearchClient.IndexManyAsync(priceIndexList, "ProductPriceIndex".ToLowerInvariant());
+                    }
+                }
+                // 删除6天前同步的数据
+                await _elasticSearchClient.DeleteByQueryAsync<ProductPriceIndex>(s =>
+                    s.Index("ProductPriceIndex".ToLowerInvariant())
+                     .Query(q => q.DateRange(dr => dr
+                            .Field(f => f.CreateTime)
+                            .LessThan(DateTime.Now.Date.AddDays(-6))
+                         )
+                     ));
+                // 删除过滤的品牌数据
+                var response = (await _elasticSearchClient.DeleteByQueryAsync<ProductPriceIndex>(s =>
+                    s.Index("ProductPriceIndex".ToLowerInvariant())
+                     .Query(q => q.Terms(t => t.Field(f => f.MFGID).Terms(filteredBrandList)))
+                    )).Total;
+                // 追加根据MFGID无法匹配的（不属于经销商型号的）
+                var res = (await _elasticSearchClient.DeleteByQueryAsync<ProductPriceIndex>(s =>
+                    s.Index("ProductPriceIndex".ToLowerInvariant())
+                     .Query(q => !q.Exists(e => e.Field("MFGID")))
+                    )).Total;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, ex.Message);
+                throw;
+            }
+        }
+    }
+}
