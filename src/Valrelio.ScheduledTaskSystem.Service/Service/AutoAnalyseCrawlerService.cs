@@ -240,7 +240,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                             .Must(mustFilters2)
                         )
                     )
-                    .Aggregations(aggregations2)
+                    .Aggregations(a => aggregations2)
                 );
                 
                 var buckets2 = (searchResponse2.Aggregations.Terms("Date_IPSegment")).Buckets;

@@ -2,6 +2,7 @@ using Valrelio.ScheduledTaskSystem.Repository.IRepository;
 using Valrelio.ScheduledTaskSystem.Repository.Repository;
 using Microsoft.Extensions.Logging;
 using Valrelio.ScheduledTaskSystem.Model.Entity;
+using Valrelio.ScheduledTaskSystem.Service.IService;
 
 namespace Valrelio.ScheduledTaskSystem.Service.Service
 {
