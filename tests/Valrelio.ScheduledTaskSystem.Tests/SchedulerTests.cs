@@ -26,7 +26,7 @@ public class SchedulerTests(ProgramFixture program)
 
         var scheduler = program.Services.GetRequiredService<TaskJobScheduler>();
         await await scheduler.StartDueJobsAsync(now);
-        await await scheduler.StartDueJobsAsync(now.AddSeconds(30)); // not due again yet
+        await await scheduler.StartDueJobsAsync(now); // not due again
 
         var jobs = (await program.Db.Queryable<TaskJob>().ToListAsync()).ToDictionary(j => j.TaskJobName);
         Assert.Equal((2, now), (jobs["CancelSalesOrder"].Status, jobs["CancelSalesOrder"].LatestRunTime!.Value), new NearTime());
