@@ -51,7 +51,9 @@ public class ProgramFixture : IDisposable
         Services = new ServiceCollection().AddLogging().AddScheduledTaskSystem(Configuration)
             .AddSingleton<TaskJobScheduler>().BuildServiceProvider();
         Composition.InitTables(Services);
-        StackExchange.Redis.ConnectionMultiplexer.Connect(Configuration.GetConnectionString("Redis")!).GetServers()[0].FlushDatabase(1);
+        var redis = StackExchange.Redis.ConnectionMultiplexer.Connect(Configuration.GetConnectionString("Redis")!);
+        redis.GetServers()[0].FlushDatabase(1);
+        Redis = redis.GetDatabase(1);
         for (var i = 0; i < 100 && !Es.Ping().IsValid; i++) Thread.Sleep(100);
     }
 
@@ -63,6 +65,7 @@ public class ProgramFixture : IDisposable
         _standIns.Add(Process.Start(start)!);
     }
 
+    public readonly StackExchange.Redis.IDatabase Redis;
     public SqlSugarClient Db => new(Configuration.GetConnectionString("Store")!);
     public ElasticClient Es => Services.GetRequiredService<ElasticClient>();
 
@@ -79,6 +82,15 @@ public class ProgramFixture : IDisposable
         foreach (var dir in new[] { CallsDir, MailDir })
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }
+
+    /// <summary>Replaces the index's documents.</summary>
+    public void Index<T>(string index, params T[] documents) where T : class
+    {
+        Es.Indices.Delete(index);
+        if (documents.Length > 0) Assert.True(Es.IndexMany(documents, index).IsValid);
+    }
+
+    public List<T> Documents<T>(string index) where T : class => Es.Search<T>(s => s.Index(index).Size(1000)).Documents.ToList();
 
     public void WriteData(object data) => File.WriteAllText(DataFile, JsonSerializer.Serialize(data));
 
