@@ -173,7 +173,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                     if (!System.Text.RegularExpressions.Regex.IsMatch(description, urlEle))
                     {
                         // 替换超链接
-                        description = regex.Replace(description, urlEle, 1);
+                        description = regex.Replace(description, string.Format(urlElement, k.RelatedUrl, k.Keyword), 1);
                     }
                 });
 
