@@ -52,6 +52,7 @@ namespace Valrelio.ScheduledTaskSystem
             services.AddSingleton<ILarkErpApi>(new LarkErpApi(Http(configuration, "LarkErpApi")));
 
             services.AddSingleton<IMapper>(new Mapper(MapperConfig()));
+            services.AddSingleton(configuration);
             services.AddHttpContextAccessor();
             services.Configure<CopyCrawlerConfig>(configuration.GetSection(nameof(CopyCrawlerConfig)));
             services.Configure<BingSubmissionConfig>(configuration.GetSection(nameof(BingSubmissionConfig)));
