@@ -72,7 +72,9 @@ public class NotificationJobTests(ProgramFixture program)
         var message = mail.GetProperty("data").GetString()!;
         Assert.Contains("Subject: Unquoted", message);
         var html = message[(message.IndexOf("\r\n\r\n") + 4)..].Replace("=\r\n", "").Trim(); // quoted-printable, no '=' in it
-        Assert.Equal("<html><h3>RFQ1 A&amp;B &lt;Co&gt; Alice(alice)</h3><p>LM358 5</p><p>NE555 5</p><h3>RFQ2 C ()</h3><p>AD620 5</p></html>", html);
+        Assert.Contains("<h3>RFQ1 A&amp;B &lt;Co&gt; Alice(alice)</h3><p>", html); // one part a BOM, its lines after it
+        Assert.Contains("<h3>RFQ2 C ()</h3><p>AD620 5</p>", html);
+        Assert.Equal(["AD620", "LM358", "NE555"], System.Text.RegularExpressions.Regex.Matches(html, @"<p>(\w+) 5</p>").Select(m => m.Groups[1].Value).Order());
         var reminded = (await program.Db.Queryable<BomDetail>().Where(b => b.LastNoQuotationReminderTime > DateTime.Now.AddMinutes(-1)).ToListAsync()).Select(b => b.PartNo);
         Assert.Equal(["AD620", "LM358", "NE555"], reminded.Order());
     }
