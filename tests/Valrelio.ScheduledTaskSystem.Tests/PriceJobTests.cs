@@ -73,7 +73,7 @@ public class PriceJobTests(ProgramFixture program)
         Assert.Equal((1, 10, 100, 1.1M, 0.88M), (first.Qty1!.Value, first.Qty2!.Value, first.Qty3!.Value, first.Price1!.Value, first.Price3!.Value));
         Assert.InRange(first.Price2!.Value, 1.1M / 1.05M, 1.1M / 1.04M); // equal to the break before: lowered by the offset
         Assert.False(documents["3_New"].IsEnabled);
-        Assert.Equal(2, program.Calls("datacenter").Count - 1); // pages after LastID, then the empty one
+        Assert.Equal(3, program.Calls("datacenter").Count); // two pages after LastID, then the empty one
     }
 
     [Fact]
