@@ -101,7 +101,7 @@ public class PriceJobTests(ProgramFixture program)
         Assert.Equal([1, 101], prices.Keys.Order());
         // productpriceindex, EUR to USD at 10/8; each column the first break at or above it; 10000 is 1000's lowered by 4–6 %
         Assert.Equal((10M, 7.5M, 7.5M, 5M), (prices[1].PriceUSD1!.Value, prices[1].PriceUSD2!.Value, prices[1].PriceUSD3!.Value, prices[1].PriceUSD4!.Value));
-        Assert.InRange(prices[1].PriceUSD5!.Value, 5 / 1.06M, 5 / 1.04M);
+        Assert.InRange(prices[1].PriceUSD5!.Value, Math.Round(5 / 1.06M, 4), Math.Round(5 / 1.04M, 4));
         Assert.InRange(prices[1].Qty!.Value, 2050, 2500);
         // the custom price's formula from base 12 at 5: 12, 10, 9.0909
         Assert.Equal((12M, 10M, 9.0909M), (prices[101].PriceUSD1!.Value, prices[101].PriceUSD2!.Value, prices[101].PriceUSD3!.Value));
