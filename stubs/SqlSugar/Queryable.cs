@@ -26,6 +26,14 @@ internal static class Sql
         };
     }
 
+    /// <summary>Each kept row with every other row it matches, or once with none, as an outer join keeps it.</summary>
+    public static List<object?[]> OuterJoin<TKept, TOther>(List<TKept> kept, List<TOther> others, Func<TKept, TOther, bool> match,
+        Func<TKept, TOther?, object?[]> row) => kept.SelectMany(k =>
+    {
+        var matches = others.Where(o => Test(() => match(k, o))).ToList();
+        return matches.Count == 0 ? [row(k, default)] : matches.Select(o => row(k, o));
+    }).ToList();
+
     public static T OrNew<T>(object? row) => row is T t ? t : Activator.CreateInstance<T>();
 }
 
@@ -75,17 +83,8 @@ public class SugarQueryable<T>(SqlSugarClient db, Func<Task<List<T>>> source)
     public SugarQueryable<T, T2> RightJoin<T2>(Expression<Func<T, T2, bool>> on) where T2 : class, new()
     {
         var match = on.Compile();
-        return new(db, async () =>
-        {
-            var left = await ToListAsync();
-            var joined = new List<object?[]>();
-            foreach (var right in await db.Queryable<T2>().ToListAsync())
-            {
-                var matches = left.Where(l => Sql.Test(() => match(l, right))).ToList();
-                joined.AddRange(matches.Count == 0 ? [[null, right]] : matches.Select(l => new object?[] { l, right }));
-            }
-            return joined;
-        });
+        return new(db, async () => Sql.OuterJoin(await db.Queryable<T2>().ToListAsync(), await ToListAsync(),
+            (right, left) => match(left, right), (right, left) => [left, right]));
     }
 }
 
@@ -95,44 +94,24 @@ public class SugarQueryable<T, T2>(SqlSugarClient db, Func<Task<List<object?[]>>
     public SugarQueryable<T, T2, T3> LeftJoin<T3>(Expression<Func<T, T2, T3, bool>> on) where T3 : class, new()
     {
         var match = on.Compile();
-        return new(async () =>
-        {
-            var right = await db.Queryable<T3>().ToListAsync();
-            var joined = new List<object?[]>();
-            foreach (var row in await rows())
-            {
-                var matches = right.Where(r => Sql.Test(() => match((T)row[0]!, (T2)row[1]!, r))).ToList();
-                joined.AddRange(matches.Count == 0 ? [[.. row, null]] : matches.Select(r => (object?[])[.. row, r]));
-            }
-            return joined;
-        }, db);
+        return new(db, async () => Sql.OuterJoin(await rows(), await db.Queryable<T3>().ToListAsync(),
+            (row, right) => match((T)row[0]!, (T2)row[1]!, right), (row, right) => [.. row, right]));
     }
 }
 
-public class SugarQueryable<T, T2, T3>
+public class SugarQueryable<T, T2, T3>(SqlSugarClient db, Func<Task<List<object?[]>>> rows)
 {
-    private readonly SqlSugarClient _db;
-    private Func<Task<List<object?[]>>> _rows;
-
-    internal SugarQueryable(Func<Task<List<object?[]>>> rows, SqlSugarClient db)
-    {
-        _rows = rows;
-        _db = db;
-    }
-
     public SugarQueryable<T, T2, T3> Where(Expression<Func<T, T2, bool>> predicate)
     {
         var test = predicate.Compile();
-        var rows = _rows;
-        _rows = async () => (await rows()).Where(r => Sql.Test(() => test((T)r[0]!, (T2)r[1]!))).ToList();
-        return this;
+        return new(db, async () => (await rows()).Where(r => Sql.Test(() => test((T)r[0]!, (T2)r[1]!))).ToList());
     }
 
     /// <summary>A side that matched nothing reads as empty columns, as SQL's nulls do.</summary>
     public SugarQueryable<TResult> Select<TResult>(Expression<Func<T, T2, T3, TResult>> selector)
     {
         var select = selector.Compile();
-        return new(_db, async () => (await _rows()).Select(r => select(Sql.OrNew<T>(r[0]), Sql.OrNew<T2>(r[1]), Sql.OrNew<T3>(r[2]))).ToList());
+        return new(db, async () => (await rows()).Select(r => select(Sql.OrNew<T>(r[0]), Sql.OrNew<T2>(r[1]), Sql.OrNew<T3>(r[2]))).ToList());
     }
 }
 
