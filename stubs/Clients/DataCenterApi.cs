@@ -15,9 +15,13 @@ namespace ZenleDor.DataCenter.HttpApi
 
     internal static class JsonHttp
     {
-        public static async Task<T> PostJsonAsync<T>(this HttpClient http, string path, object body)
+        public static async Task<T> PostJsonAsync<T>(this HttpClient http, string path, object body) =>
+            await ReadAsync<T>(await http.PostAsync(path, new StringContent(System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json")));
+
+        public static async Task<T> GetJsonAsync<T>(this HttpClient http, string path) => await ReadAsync<T>(await http.GetAsync(path));
+
+        private static async Task<T> ReadAsync<T>(HttpResponseMessage response)
         {
-            var response = await http.PostAsync(path, new StringContent(System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json"));
             response.EnsureSuccessStatusCode();
             return (await System.Text.Json.JsonSerializer.DeserializeAsync<T>(await response.Content.ReadAsStreamAsync()))!;
         }

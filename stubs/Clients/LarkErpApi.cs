@@ -1,18 +1,15 @@
 // Stand-in for the LarkErp.HttpApi client (not served here): one HTTP call to the ERP's no-stock statistic
 // at the base address the program gives it (appsettings LarkErpApi).
 using LarkErp.HttpApi.IApi;
+using ZenleDor.DataCenter.HttpApi;
 
 namespace LarkErp.HttpApi
 {
     public class LarkErpApi(HttpClient http) : ILarkErpApi
     {
-        public async Task<NoStockStatisticResult> GetNoStockStatisticAsync(DateTime? startDate, DateTime? endDate, int? pageIndex, int? pageSize, string? keyword)
-        {
-            var query = $"nostock?startDate={startDate:yyyy-MM-dd HH:mm:ss}&endDate={endDate:yyyy-MM-dd HH:mm:ss}&pageIndex={pageIndex}&pageSize={pageSize}&keyword={Uri.EscapeDataString(keyword ?? "")}";
-            var response = await http.GetAsync(query);
-            response.EnsureSuccessStatusCode();
-            return (await System.Text.Json.JsonSerializer.DeserializeAsync<NoStockStatisticResult>(await response.Content.ReadAsStreamAsync()))!;
-        }
+        public Task<NoStockStatisticResult> GetNoStockStatisticAsync(DateTime? startDate, DateTime? endDate, int? pageIndex, int? pageSize, string? keyword) =>
+            http.GetJsonAsync<NoStockStatisticResult>($"nostock?startDate={startDate:yyyy-MM-dd HH:mm:ss}&endDate={endDate:yyyy-MM-dd HH:mm:ss}" +
+                                                      $"&pageIndex={pageIndex}&pageSize={pageSize}&keyword={Uri.EscapeDataString(keyword ?? "")}");
     }
 
     public class NoStockStatisticResult { public NoStockStatisticPage? Data { get; set; } }
