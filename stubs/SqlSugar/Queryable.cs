@@ -53,10 +53,13 @@ public class SugarQueryable<T>(SqlSugarClient db, Func<Task<List<T>>> source)
         return Then(rows => rows.Where(r => Sql.Test(() => test(r))));
     }
 
+    /// <summary>A second OrderBy adds a later key, as <c>ORDER BY a, b</c> does.</summary>
     public SugarQueryable<T> OrderBy<TKey>(Expression<Func<T, TKey>> key, OrderByType type = OrderByType.Asc)
     {
         var get = key.Compile();
-        return Then(rows => type == OrderByType.Asc ? rows.OrderBy(get) : rows.OrderByDescending(get));
+        return Then(rows => rows is IOrderedEnumerable<T> sorted
+            ? type == OrderByType.Asc ? sorted.ThenBy(get) : sorted.ThenByDescending(get)
+            : type == OrderByType.Asc ? rows.OrderBy(get) : rows.OrderByDescending(get));
     }
 
     public SugarQueryable<T> Take(int count) => Then(rows => rows.Take(count));

@@ -120,6 +120,7 @@ public class CatalogueJobTests(ProgramFixture program)
         {
             new() { SiteMapID = Guid.NewGuid(), SiteMapType = 1, FileName = "product-1.xml", FileNo = 1, CreateTime = new DateTime(2026, 1, 2) },
             new() { SiteMapID = Guid.NewGuid(), SiteMapType = 4, FileName = "new_product-1.xml.gz", UrlCount = 15000, FileNo = 1, CreateTime = DateTime.Now.AddDays(-3) },
+            new() { SiteMapID = Guid.NewGuid(), SiteMapType = 1, FileName = "product-2.xml", FileNo = 2, CreateTime = new DateTime(2026, 1, 2) },
         }).ExecuteCommandAsync();
         string Urls(int fileNo) => new StreamReader(new GZipStream(File.OpenRead(Path.Combine(path, $"new_product-{fileNo}.xml.gz")), CompressionMode.Decompress)).ReadToEnd();
 
@@ -130,10 +131,10 @@ public class CatalogueJobTests(ProgramFixture program)
 
         Assert.Equal(["/product/TI/LM358-1.html", "/product/TI/NE555-2.html", "/product/ADI/AD620-3.html"],
             System.Text.RegularExpressions.Regex.Matches(Urls(2), "<loc>https://www.storefront.example([^<]*)</loc>").Select(m => m.Groups[1].Value));
-        var second = Assert.Single(await program.Db.Queryable<SiteMap>().Where(s => s.FileNo == 2).ToListAsync());
+        var second = Assert.Single(await program.Db.Queryable<SiteMap>().Where(s => s.FileNo == 2 && s.SiteMapType == 4).ToListAsync());
         Assert.Equal((4, 3, "new_product-2.xml.gz"), (second.SiteMapType, second.UrlCount, second.FileName));
         var index = File.ReadAllText(Path.Combine(path, "20220905-sitemap-index.xml"));
-        Assert.Equal(["product-1.xml", "new_product-1.xml.gz", "new_product-2.xml.gz"],
+        Assert.Equal(["product-1.xml", "product-2.xml", "new_product-1.xml.gz", "new_product-2.xml.gz"], // by type, then file number
             System.Text.RegularExpressions.Regex.Matches(index, "<loc>https://www.storefront.example/sitemap/([^<]*)</loc>").Select(m => m.Groups[1].Value));
     }
 }
