@@ -35,6 +35,29 @@ internal static class Sql
     }).ToList();
 
     public static T OrNew<T>(object? row) => row is T t ? t : Activator.CreateInstance<T>();
+
+    /// <summary>Text compared as MariaDB's default collation (utf8mb4_general_ci) does: ==, != and a list's Contains ignore case.</summary>
+    public class IgnoreCase : ExpressionVisitor
+    {
+        private static readonly MethodInfo EqualsIgnoringCase =
+            typeof(string).GetMethod(nameof(string.Equals), [typeof(string), typeof(string), typeof(StringComparison)])!;
+
+        protected override Expression VisitBinary(BinaryExpression node)
+        {
+            if (node.Left.Type != typeof(string) || node.NodeType is not (ExpressionType.Equal or ExpressionType.NotEqual)) return base.VisitBinary(node);
+            var equal = Expression.Call(EqualsIgnoringCase, Visit(node.Left), Visit(node.Right), Expression.Constant(StringComparison.OrdinalIgnoreCase));
+            return node.NodeType == ExpressionType.Equal ? equal : Expression.Not(equal);
+        }
+
+        protected override Expression VisitMethodCall(MethodCallExpression node)
+        {
+            var list = node.Object ?? node.Arguments[0];
+            if (node.Method.Name != nameof(Enumerable.Contains) || list.Type == typeof(string) || node.Arguments[^1].Type != typeof(string))
+                return base.VisitMethodCall(node);
+            return Expression.Call(typeof(Enumerable), nameof(Enumerable.Contains), [typeof(string)], Visit(list), Visit(node.Arguments[^1]),
+                Expression.Constant(StringComparer.OrdinalIgnoreCase, typeof(IEqualityComparer<string>)));
+        }
+    }
 }
 
 public class SugarQueryable<T>(SqlSugarClient db, Func<Task<List<T>>> source)
@@ -49,7 +72,7 @@ public class SugarQueryable<T>(SqlSugarClient db, Func<Task<List<T>>> source)
 
     public SugarQueryable<T> Where(Expression<Func<T, bool>> predicate)
     {
-        var test = predicate.Compile();
+        var test = ((Expression<Func<T, bool>>)new Sql.IgnoreCase().Visit(predicate)).Compile();
         return Then(rows => rows.Where(r => Sql.Test(() => test(r))));
     }
 

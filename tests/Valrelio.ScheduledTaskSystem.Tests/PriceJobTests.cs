@@ -32,7 +32,7 @@ public class PriceJobTests(ProgramFixture program)
         await program.Db.Insertable(new List<DisplayStoreCustomPrice>
         {
             new() { DetailId = detailId, PartNo = "NEW1", MFG = "TI", BasePrice = 10, BaseQTY = 5, CurrencyName = "USD" },
-            new() { DetailId = Guid.NewGuid(), PartNo = "OLD1", MFG = "TI", BasePrice = 20, BaseQTY = 7, CurrencyName = "EUR", NoStock = true },
+            new() { DetailId = Guid.NewGuid(), PartNo = "old1", MFG = "TI", BasePrice = 20, BaseQTY = 7, CurrencyName = "EUR", NoStock = true },
         }).ExecuteCommandAsync();
 
         await program.Run("DisplayStoreCustomPrice");
@@ -42,6 +42,7 @@ public class PriceJobTests(ProgramFixture program)
         var created = prices[101];
         Assert.Equal(("NEW1", 1, 5, "USD", false, true), (created.PartNo, created.PriceModel, created.BaseQty, created.Currency, created.MarkNoStock, created.EnabledPrice));
         Assert.InRange(created.BasePrice!.Value, 11, 12);
+        Assert.Equal([101, 202], prices.Keys.Order()); // old1 is OLD1's price, as the collation compares them
         var updated = prices[202];
         Assert.Equal((7, "EUR", true, 0), (updated.BaseQty, updated.Currency, updated.MarkNoStock, updated.MallQty!.Value));
         Assert.InRange(updated.BasePrice!.Value, 22, 24);
