@@ -61,6 +61,9 @@ namespace Valrelio.ElasticSearch.Model
         public DateTime InvalidTime { get; set; }
     }
 
+    /// <summary>
+    /// 产品索引，文档ID为 ProductID
+    /// </summary>
     public class ProductIndex
     {
         public int? ProductID { get; set; }

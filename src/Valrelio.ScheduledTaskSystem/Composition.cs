@@ -44,7 +44,8 @@ namespace Valrelio.ScheduledTaskSystem
 
             services.AddSingleton(new ElasticClient(new ConnectionSettings(new Uri(configuration["Elasticsearch"]))
                 .DefaultFieldNameInferrer(p => p)
-                .DefaultMappingFor<ProductPriceIndex>(m => m.IdProperty(p => p.ID_Distributor))));
+                .DefaultMappingFor<ProductPriceIndex>(m => m.IdProperty(p => p.ID_Distributor))
+                .DefaultMappingFor<ProductIndex>(m => m.IdProperty(p => p.ProductID))));
 
             var dataCenterApi = new DataCenterApi(Http(configuration, "DataCenterApi"));
             services.AddSingleton<ISearchPageApi>(dataCenterApi).AddSingleton<IPriceApi>(dataCenterApi).AddSingleton<IProductApi>(dataCenterApi);

@@ -49,6 +49,7 @@ public class CatalogueJobTests(ProgramFixture program)
         program.Index<ProductIndex>("productindex");
 
         await program.Run("UpdateCustomProduct");
+        await program.Run("UpdateCustomProduct"); // replaces the documents of the first run
 
         var products = (await program.Db.Queryable<CustomProduct>().ToListAsync()).ToDictionary(c => c.ProductID);
         Assert.Equal([11], products.Values.Where(p => p.IsHot == true).Select(p => p.ProductID)); // 12 has no picture
@@ -57,7 +58,7 @@ public class CatalogueJobTests(ProgramFixture program)
         Assert.Equal(("P21", "/p/21.jpg", 3), (products[21].PartNo, products[21].PicUrl, products[21].CategoryID));
         Assert.False(products.ContainsKey(31));
         var indexed = program.Documents<ProductIndex>("productindex");
-        Assert.Equal(Enumerable.Range(21, 10).Append(11).Append(12).Order(), indexed.Select(p => p.ProductID!.Value).Distinct().Order());
+        Assert.Equal(Enumerable.Range(21, 10).Append(11).Append(12).Order(), indexed.Select(p => p.ProductID!.Value).Order());
         var popular = (JObject)JArray.Parse((await program.Redis.StringGetAsync("PopularCategorys")).ToString()).Single();
         Assert.Equal((3, "/category/Op-Amps-3.html"), (popular.Value<int>("MainCategoryID"), popular.Value<string>("LinkUrl")));
         Assert.Equal(Enumerable.Range(21, 10), popular["ProductList"]!.Select(p => p.Value<int>("ProductID")).Distinct().Order());
