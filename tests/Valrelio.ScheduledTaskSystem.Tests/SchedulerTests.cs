@@ -31,7 +31,7 @@ public class SchedulerTests(ProgramFixture program)
         var jobs = (await program.Db.Queryable<TaskJob>().ToListAsync()).ToDictionary(j => j.TaskJobName);
         Assert.Equal((2, now), (jobs["CancelSalesOrder"].Status, jobs["CancelSalesOrder"].LatestRunTime!.Value), new NearTime());
         Assert.Equal(0, (await program.Db.Queryable<SalesOrder>().FirstAsync())!.OrderStatus);
-        Assert.Equal((2, before), (jobs["CommitUrls"].Status, jobs["CommitUrls"].LatestRunTime!.Value), new NearTime()); // TaskJobRunError
+        Assert.Equal((3, before), (jobs["CommitUrls"].Status, jobs["CommitUrls"].LatestRunTime!.Value), new NearTime()); // TaskJobRunError
         Assert.Equal((0, before), (jobs["ClearExpiredRecord"].Status, jobs["ClearExpiredRecord"].LatestRunTime!.Value), new NearTime());
         Assert.Equal((0, before), (jobs["DisableObsoletePrice"].Status, jobs["DisableObsoletePrice"].LatestRunTime!.Value), new NearTime());
     }

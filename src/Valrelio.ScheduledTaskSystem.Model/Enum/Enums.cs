@@ -36,7 +36,7 @@ namespace Valrelio.ScheduledTaskSystem.Model.Enum
 
     public enum DailyNoStockProductState { CurCanRecommendImpSpecial = 1 }
 
-    public enum TaskJobStatusEnum { Running = 1, Success = 2 }
+    public enum TaskJobStatusEnum { Running = 1, Success = 2, Error = 3 }
 
     public enum DingtalkRobotGroupLocationEnum { RfqData = 1 }
 

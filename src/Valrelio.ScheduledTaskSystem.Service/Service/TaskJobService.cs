@@ -70,7 +70,7 @@ public class TaskJobService : ITaskJobService
             var taskJob = new TaskJob
             {
                 TaskJobName = jobName,
-                Status = TaskJobStatusEnum.Success.ToInt()
+                Status = TaskJobStatusEnum.Error.ToInt()
             };
             await _taskJobRepository.UpdateTaskJobByName(taskJob, t => new
             {
