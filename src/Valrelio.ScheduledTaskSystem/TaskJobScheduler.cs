@@ -56,8 +56,13 @@ namespace Valrelio.ScheduledTaskSystem
                     continue;
                 }
                 var format = job.Cron.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length > 5 ? CronFormat.IncludeSeconds : CronFormat.Standard;
+                if (!CronExpression.TryParse(job.Cron, format, out var cron))
+                {
+                    _logger.LogWarning("任务{jobName}的Cron无效: {cron}", job.TaskJobName, job.Cron);
+                    continue;
+                }
                 var since = DateTime.SpecifyKind(job.LatestRunTime ?? _startTime, DateTimeKind.Local);
-                var due = CronExpression.Parse(job.Cron, format).GetNextOccurrence(new DateTimeOffset(since), TimeZoneInfo.Local);
+                var due = cron.GetNextOccurrence(new DateTimeOffset(since), TimeZoneInfo.Local);
                 if (due == null || due.Value.LocalDateTime > now || !_running.TryAdd(job.TaskJobName, true)) continue;
                 started.Add(Task.Run(async () =>
                 {

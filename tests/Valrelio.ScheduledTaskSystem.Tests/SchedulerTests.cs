@@ -17,6 +17,7 @@ public class SchedulerTests(ProgramFixture program)
         File.Delete(Path.Combine(Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "App_Data")).FullName, "client_secrets.json"));
         await program.Db.Insertable(new List<TaskJob>
         {
+            new() { TaskJobName = "AutoAnalyseCrawler", Cron = "every minute", IsEnabled = true, LatestRunTime = before }, // skipped
             new() { TaskJobName = "CancelSalesOrder", Cron = "*/5 * * * *", IsEnabled = true, LatestRunTime = before },
             new() { TaskJobName = "CommitUrls", Cron = "* * * * *", IsEnabled = true, LatestRunTime = before }, // throws: no client_secrets.json
             new() { TaskJobName = "ClearExpiredRecord", Cron = "* * * * *", IsEnabled = false, LatestRunTime = before },
@@ -33,6 +34,7 @@ public class SchedulerTests(ProgramFixture program)
         Assert.Equal(0, (await program.Db.Queryable<SalesOrder>().FirstAsync())!.OrderStatus);
         Assert.Equal((3, before), (jobs["CommitUrls"].Status, jobs["CommitUrls"].LatestRunTime!.Value), new NearTime()); // TaskJobRunError
         Assert.Equal((0, before), (jobs["ClearExpiredRecord"].Status, jobs["ClearExpiredRecord"].LatestRunTime!.Value), new NearTime());
+        Assert.Equal(0, jobs["AutoAnalyseCrawler"].Status);
         Assert.Equal((0, before), (jobs["DisableObsoletePrice"].Status, jobs["DisableObsoletePrice"].LatestRunTime!.Value), new NearTime());
     }
 
