@@ -39,6 +39,10 @@ public class CommonServiceTests(ProgramFixture program)
         Assert.Equal([(1, 6M), (10, 5M), (100, 4.54545M)], product.GradsList.Select(g => (g.Qty!.Value, g.Price!.Value)));
         Assert.Equal(4.54545M, product.LowestPrice);
         Assert.Equal(100, product.MaxQty);
+        // a base quantity below every break prices the first break
+        var below = await Common.CalcProductGrads(new ProductDto(), new CustomPrice { PriceModel = 1, BasePrice = 10, BaseQty = 5 },
+            [new PriceFormula { ECOTag = "<", EPValue = 1000, Qty1 = 10, Rate1 = 1.2M, Qty2 = 100, Rate2 = 1 }], 0.5M, 1);
+        Assert.Equal([(10, 5M), (100, 4.16667M)], below.GradsList.Select(g => (g.Qty!.Value, g.Price!.Value)));
     }
 
     [Fact]

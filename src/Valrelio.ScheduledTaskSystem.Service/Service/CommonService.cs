@@ -173,7 +173,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 var last = gradsList[gradsList.Count - 1];
                 if (product.Discount.ToDecimal() > 0)
                 {
-                    product.OLowestPrice = last.OPrice.ToDecimal();
+                    product.OLowestPrice = (last.OPrice ?? last.Price).ToDecimal();
                 }
                 product.LowestPrice = last.Price.ToDecimal();
                 product.MaxQty = last.Qty.ToInt();
@@ -347,7 +347,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
             {
                 formulaItemList.Add(new PriceFormulaItemDto { Qty = priceFormula.Qty8, Rate = priceFormula.Rate8 });
             }
-            var index = formulaItemList.FindLastIndex(a => pricing.BaseQty >= a.Qty.ToInt());
+            var index = Math.Max(formulaItemList.FindLastIndex(a => pricing.BaseQty >= a.Qty.ToInt()), 0);
             for (int i = 0; i < formulaItemList.Count; i++)
             {
                 decimal? price = pricing.BasePrice * pricing.BaseToTargetExchangeRate;
