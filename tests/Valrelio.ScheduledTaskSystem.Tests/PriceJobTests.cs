@@ -59,7 +59,7 @@ public class PriceJobTests(ProgramFixture program)
         await program.Db.Ado.ExecuteCommandAsync("DELETE FROM Setting; INSERT INTO Setting (FilteredBrands, GrossMargin) VALUES ('9', 0.1)");
         object Stock(int pid, int mfgId, params double[] prices) => new
             { PID = pid, MFGID = mfgId, MFGPartNo = "P" + pid, MFG = "TI", Stock = 100, StepPrice = prices.Select((p, i) => new { Qty = (int)Math.Pow(10, i), Price = p }) };
-        program.WriteData(new { datacenter = new { stockPrices = Enumerable.Range(4, 100).Select(i => Stock(i, 7, 1)).Append(Stock(1, 7, 1, 1, 0.8))
+        program.WriteData(new { datacenter = new { stockPrices = Enumerable.Range(4, 100).Select(i => Stock(i, 7, 1)).Append(Stock(1, 7, 1, 1, 1, 0.8))
             .Append(Stock(2, 9, 5)).Append(Stock(3, 7, 0.2)) } });
         program.Index("productpriceindex", new ProductPriceIndex { ID_Distributor = "old", MFGID = 7, CreateTime = DateTime.Now.AddDays(-7) },
             new ProductPriceIndex { ID_Distributor = "brand9", MFGID = 9, CreateTime = DateTime.Now },
@@ -71,8 +71,9 @@ public class PriceJobTests(ProgramFixture program)
         Assert.Equal(102, documents.Count); // two pages; brand 9 skipped; stale, filtered-brand and MFGID-less deleted
         var first = documents["1_New"];
         Assert.Equal(("P1", 7, "USD", 100, true), (first.PartNo, first.MFGID!.Value, first.Currency, first.MallQty!.Value, first.IsEnabled));
-        Assert.Equal((1, 10, 100, 1.1M, 0.88M), (first.Qty1!.Value, first.Qty2!.Value, first.Qty3!.Value, first.Price1!.Value, first.Price3!.Value));
+        Assert.Equal((1, 10, 100, 1.1M, 0.88M), (first.Qty1!.Value, first.Qty2!.Value, first.Qty3!.Value, first.Price1!.Value, first.Price4!.Value));
         Assert.InRange(first.Price2!.Value, 1.1M / 1.05M, 1.1M / 1.04M); // equal to the break before: lowered by the offset
+        Assert.InRange(first.Price3!.Value, 0.99M, first.Price2!.Value - 0.01M); // and again below that one
         Assert.False(documents["3_New"].IsEnabled);
         Assert.Equal(3, program.Calls("datacenter").Count); // two pages after LastID, then the empty one
     }

@@ -104,7 +104,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                         var t = priceIndex.GetType();
                         if (!aaa.StepPrice.IsNullOrEmpty())
                         {
-                            decimal? lastPrice = 0;
+                            decimal? lastPrice = 0, lastGrossPrice = 0;
                             Random rnd = new Random(Guid.NewGuid().GetHashCode());
                             decimal cNum = rnd.Next(4, 6);
                             decimal OFFSET_RATE = cNum / 100;
@@ -118,16 +118,18 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                                     cPrice = decimal.Round(
                                         aaa.StepPrice[i].Price.ToDecimal() * (1 + grossMargin),
                                         5, MidpointRounding.AwayFromZero);
+                                    var grossPrice = cPrice;
 
-                                    if (cPrice == lastPrice)
+                                    if (cPrice == lastGrossPrice)
                                     {
                                         // 应用偏移率
                                         cPrice = decimal.Round(
-                                            cPrice.Value / (1 + OFFSET_RATE),
+                                            lastPrice.Value / (1 + OFFSET_RATE),
                                             5, MidpointRounding.AwayFromZero);
                                     }
                                     t.GetProperty("Price" + (i + 1).ToString()).SetValue(priceIndex, cPrice);
                                     lastPrice = cPrice;
+                                    lastGrossPrice = grossPrice;
                                 }
                             }
                         }
@@ -135,7 +137,11 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                     });
                     if (!priceIndexList.IsNullOrEmpty())
                     {
-                        await _elasticSearchClient.IndexManyAsync(priceIndexList, "ProductPriceIndex".ToLowerInvariant());
+                        var indexResponse = await _elasticSearchClient.IndexManyAsync(priceIndexList, "ProductPriceIndex".ToLowerInvariant());
+                        if (!indexResponse.IsValid)
+                        {
+                            throw new Exception("ElasticSearch添加产品价格不成功");
+                        }
                     }
                 }
                 // 删除6天前同步的数据
