@@ -2,8 +2,9 @@
 """Stand-in for Elasticsearch 7 (not available here): the REST subset that NEST 7.17 sends for this program.
 
 GET/HEAD /, index a document (with or without id), _bulk, _search (size; match_all, range, terms, exists, bool
-must/filter/must_not; terms aggregations), _count, _delete_by_query, DELETE of an index. Documents live in memory and
-are found as soon as they are written. Dates compare as dates. Listens on 127.0.0.1:$ES_PORT (default 9200)."""
+must/filter/must_not; terms aggregations with sub-aggregations, sum aggregations), _count, _delete_by_query, _refresh,
+DELETE of an index. Documents live in memory and are found as soon as they are written. Dates compare as dates.
+Listens on 127.0.0.1:$ES_PORT (default 9200)."""
 import json, os, re, uuid
 from datetime import datetime, timezone
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
@@ -52,18 +53,23 @@ def matches(doc, q):
 
 
 def aggregate(hits, aggs, typed_keys):
+    """terms aggregations, with sub-aggregations in each bucket; sum aggregations."""
     result = {}
     for name, agg in (aggs or {}).items():
+        if "sum" in agg:
+            result[("sum#" + name) if typed_keys else name] = {"value": float(sum(d.get(agg["sum"]["field"]) or 0 for d in hits))}
+            continue
         terms = agg["terms"]
-        counts = {}
+        groups = {}
         for doc in hits:
             if doc.get(terms["field"]) is not None:
-                counts[doc[terms["field"]]] = counts.get(doc[terms["field"]], 0) + 1
-        ordered = sorted(counts.items(), key=lambda kv: (-kv[1], str(kv[0])))
-        buckets = [{"key": k, "doc_count": c} for k, c in ordered[:terms.get("size", 10)]]
-        kind = "sterms" if all(isinstance(k, str) for k in counts) else "lterms"
+                groups.setdefault(doc[terms["field"]], []).append(doc)
+        ordered = sorted(groups.items(), key=lambda kv: (-len(kv[1]), str(kv[0])))
+        buckets = [dict(key=k, doc_count=len(docs), **aggregate(docs, agg.get("aggs") or agg.get("aggregations"), typed_keys))
+                   for k, docs in ordered[:terms.get("size", 10)]]
+        kind = "sterms" if all(isinstance(k, str) for k in groups) else "lterms"
         result[(kind + "#" + name) if typed_keys else name] = {
-            "doc_count_error_upper_bound": 0, "sum_other_doc_count": sum(c for _, c in ordered[terms.get("size", 10):]),
+            "doc_count_error_upper_bound": 0, "sum_other_doc_count": sum(len(d) for _, d in ordered[terms.get("size", 10):]),
             "buckets": buckets}
     return result
 
@@ -142,6 +148,8 @@ class Handler(BaseHTTPRequestHandler):
         docs = indices[index]
         hits = [(i, d) for i, d in docs.items() if matches(d, body.get("query"))]
         shards = {"total": 1, "successful": 1, "skipped": 0, "failed": 0}
+        if parts[1] == "_refresh":
+            return self.reply(200, {"_shards": shards})
         if parts[1] == "_search":
             size = int(body.get("size", query.get("size", [10])[0]))
             return self.reply(200, {"took": 1, "timed_out": False, "_shards": shards, "hits": {

@@ -48,7 +48,7 @@ public class CrawlerJobTests(ProgramFixture program)
         var statistics = program.Documents<AccessStatisticsIndex>("accessstatisticsindex").ToDictionary(s => s.Date_IP_UserAgent, s => s.Count);
         Assert.Equal(new Dictionary<string, int> { [$"{today}#203.0.113.1#a"] = 3, [$"{today}#203.0.113.1#b"] = 1,
             [$"{today}#203.0.113.2#a"] = 1, [$"{today}#198.51.100.7#a"] = 3 }, statistics);
-        Assert.Equal(new Dictionary<string, int> { [$"{today}#203.0.113"] = 3, [$"{today}#198.51.100"] = 1 },
+        Assert.Equal(new Dictionary<string, int> { [$"{today}#203.0.113"] = 5, [$"{today}#198.51.100"] = 3 }, // visits, not documents
             program.Documents<IPSegmentStatisticsIndex>("ipsegmentstatisticsindex").ToDictionary(s => s.Date_IPSegment, s => s.Count));
         // over MaxVisitsPerIPDay and not listed; 198.51.100.7 is listed by its two-part prefix
         var crawler = Assert.Single(await program.Db.Queryable<CrawlerList>().Where(c => c.Type == 2).ToListAsync());

@@ -230,7 +230,11 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                     .Terms("Date_IPSegment", t => t
                         .Field(fd => fd.Date_IPSegment)
                         .Size(10000)
+                        .Aggregations(sa => sa.Sum("Count", sum => sum.Field(fd => fd.Count)))
                     );
+                
+                //刷新索引，第一步刚插入的统计记录才能被搜索到
+                await _elasticsearchClient.Indices.RefreshAsync("AccessStatisticsIndex".ToLowerInvariant());
                 
                 var searchResponse2 = await _elasticsearchClient.SearchAsync<AccessStatisticsIndex>(s => s
                     .Index("AccessStatisticsIndex".ToLowerInvariant())
@@ -243,7 +247,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                     .Aggregations(a => aggregations2)
                 );
                 
-                var buckets2 = (searchResponse2.Aggregations.Terms("Date_IPSegment")).Buckets;
+                var buckets2 = searchResponse2.Aggregations?.Terms("Date_IPSegment")?.Buckets ?? new List<KeyedBucket<string>>();
                 foreach (var bucket in buckets2)
                 {
                     var aggregationKey = bucket.Key; // 这是Date_IPSegment字段的值
@@ -259,7 +263,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                             {
                                 Date_IPSegment = aggregationKey,
                                 IPSegment = ip3,
-                                Count = bucket.DocCount.ToInt(),
+                                Count = bucket.Sum("Count").Value.ToInt(),
                                 CreateTime = DateTime.Now.Date,
                             };
                             //插入ES
