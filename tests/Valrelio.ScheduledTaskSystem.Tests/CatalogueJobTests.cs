@@ -91,18 +91,19 @@ public class CatalogueJobTests(ProgramFixture program)
     {
         await program.Clear(typeof(ProductDescription), typeof(ProductDescriptionKeyword));
         await program.Redis.KeyDeleteAsync("ProductDescriptionKeyword");
-        await program.Db.Insertable(new List<ProductDescriptionKeyword> { new() { Keyword = "op amp", RelatedUrl = "/tag/op-amp" }, new() { Keyword = "I2C-bus", RelatedUrl = "/tag/i2c" } }).ExecuteCommandAsync();
+        await program.Db.Insertable(new List<ProductDescriptionKeyword> { new() { Keyword = "op amp", RelatedUrl = "/tag/op-amp" }, new() { Keyword = "I2C-bus", RelatedUrl = "/tag/i2c" },
+            new() { Keyword = "SOT-23 [5]", RelatedUrl = "/tag/sot23" } }).ExecuteCommandAsync();
         const string faq = "<p><strong>FAQs</strong> an op amp ?</p>";
         await program.Db.Insertable(new List<ProductDescription>
         {
-            new() { ProductID = 1, Description = "<p>An Op Amp with I2C-bus , an op amp and a top amp </p>" + faq, CreateTime = new DateTime(2024, 1, 1) },
+            new() { ProductID = 1, Description = "<p>An Op Amp with I2C-bus in SOT-23 [5] , an op amp and a top amp </p>" + faq, CreateTime = new DateTime(2024, 1, 1) },
             new() { ProductID = 2, Description = "<p>An op amp </p>", CreateTime = new DateTime(2024, 10, 1) },
         }).ExecuteCommandAsync();
 
         await program.Run("ReplaceProductDescriptionKeyword");
 
         var rows = (await program.Db.Queryable<ProductDescription>().ToListAsync()).ToDictionary(p => p.ProductID);
-        Assert.Equal("<p>An <a href='/tag/op-amp'>op amp</a> with <a href='/tag/i2c'>I2C-bus</a> , an op amp and a top amp </p>" + faq, rows[1].Description);
+        Assert.Equal("<p>An <a href='/tag/op-amp'>op amp</a> with <a href='/tag/i2c'>I2C-bus</a> in <a href='/tag/sot23'>SOT-23 [5]</a> , an op amp and a top amp </p>" + faq, rows[1].Description);
         Assert.True(rows[1].CreateTime > DateTime.Now.AddMinutes(-1));
         Assert.Equal(("<p>An op amp </p>", new DateTime(2024, 10, 1)), (rows[2].Description, rows[2].CreateTime!.Value));
     }

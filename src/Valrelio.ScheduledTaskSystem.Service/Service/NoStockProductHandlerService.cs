@@ -157,7 +157,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 // 替换内容：超链接
                 string urlElement = " <a href='{0}'>{1}</a> ";
 
-                System.Text.RegularExpressions.Regex keywordRegex = new("[\\+\\-\\(\\)\\{\\}\\$\\*\\\\]");
+                System.Text.RegularExpressions.Regex keywordRegex = new("[\\+\\-\\(\\)\\{\\}\\$\\*\\\\\\[\\]\\.\\?\\^\\|]");
                 productDescriptionKeywordList.Where(pdk =>
                 {
                     // 关键词：如果含有特殊字符需要在前面加转义符
