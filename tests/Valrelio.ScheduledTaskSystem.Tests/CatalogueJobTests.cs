@@ -34,17 +34,16 @@ public class CatalogueJobTests(ProgramFixture program)
     [Fact]
     public async Task UpdateCustomProduct_RefreshesHotPopularAndFeaturedProducts()
     {
-        await program.Clear(typeof(IcsPotStocks), typeof(CustomProduct), typeof(CustomCategory), typeof(PromotionProduct));
-        object Product(int id, string? picture) => new { PID = id, MFGPartNo = "P" + id, MFG = "TI", PicUrl = picture, ParentID = 3 };
+        await program.Clear(typeof(IcsPotStocks), typeof(CustomProduct), typeof(CustomCategory), typeof(PromotionProduct)); // IcsPotStocks empty, under 200 rows
+        object Product(int id, string? picture, int parent = 3) => new { PID = id, MFGPartNo = "P" + id, MFG = "TI", PicUrl = picture, ParentID = parent };
         program.WriteData(new { datacenter = new { products = Enumerable.Range(21, 10).Select(i => Product(i, $"/p/{i}.jpg"))
-            .Append(Product(11, "/p/11.jpg")).Append(Product(12, null)).Append(Product(31, null)) } });
-        await program.Db.Insertable(Enumerable.Range(0, 201).Select(_ => new IcsPotStocks()).ToList()).ExecuteCommandAsync();
+            .Append(Product(11, "/p/11.jpg")).Append(Product(12, null)).Append(Product(31, null)).Append(Product(32, "/p/32.jpg", 4)) } });
         await program.Db.Insertable(new List<CustomProduct>
         {
             new() { ProductID = 11, IsHot = true }, new() { ProductID = 12, IsHot = true }, new() { ProductID = 40, IsFeatured = true },
         }).ExecuteCommandAsync();
         await program.Db.Insertable(new List<CustomCategory> { new() { CategoryID = 3, IsPopular = true }, new() { CategoryID = 4 } }).ExecuteCommandAsync();
-        await program.Db.Insertable(Enumerable.Range(21, 11).Select(i => new PromotionProduct { ProductID = i, PartNo = "P" + i, MFG = "TI", MainCategoryID = 3 }).ToList()).ExecuteCommandAsync();
+        await program.Db.Insertable(Enumerable.Range(21, 12).Select(i => new PromotionProduct { ProductID = i, PartNo = "P" + i, MFG = "TI", MainCategoryID = 3 }).ToList()).ExecuteCommandAsync();
         await program.Redis.StringSetAsync("MainCategorys", """[{"CategoryID":3,"CategoryName":"Op Amps"}]""");
         program.Index<ProductIndex>("productindex");
 
@@ -53,12 +52,12 @@ public class CatalogueJobTests(ProgramFixture program)
 
         var products = (await program.Db.Queryable<CustomProduct>().ToListAsync()).ToDictionary(c => c.ProductID);
         Assert.Equal([11], products.Values.Where(p => p.IsHot == true).Select(p => p.ProductID)); // 12 has no picture
-        Assert.Equal(Enumerable.Range(21, 10), products.Values.Where(p => p.IsFeatured == true).Select(p => p.ProductID).Order());
+        Assert.Equal(Enumerable.Range(21, 10).Append(32), products.Values.Where(p => p.IsFeatured == true).Select(p => p.ProductID).Order());
         Assert.False(products[40].IsFeatured);
         Assert.Equal(("P21", "/p/21.jpg", 3), (products[21].PartNo, products[21].PicUrl, products[21].CategoryID));
         Assert.False(products.ContainsKey(31));
         var indexed = program.Documents<ProductIndex>("productindex");
-        Assert.Equal(Enumerable.Range(21, 10).Append(11).Append(12).Order(), indexed.Select(p => p.ProductID!.Value).Order());
+        Assert.Equal(Enumerable.Range(21, 10).Append(11).Append(12).Append(32).Order(), indexed.Select(p => p.ProductID!.Value).Order());
         var popular = (JObject)JArray.Parse((await program.Redis.StringGetAsync("PopularCategorys")).ToString()).Single();
         Assert.Equal((3, "/category/Op-Amps-3.html"), (popular.Value<int>("MainCategoryID"), popular.Value<string>("LinkUrl")));
         Assert.Equal(Enumerable.Range(21, 10), popular["ProductList"]!.Select(p => p.Value<int>("ProductID")).Distinct().Order());

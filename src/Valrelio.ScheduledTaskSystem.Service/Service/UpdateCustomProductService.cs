@@ -139,7 +139,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                     var promotionProducts = await _promotionProductRepository.GetRandomListByMainCategoryIds(customPopularCategories.Select(c => c.CategoryID).Distinct().ToList(), 30);
                     if (promotionProducts.IsNullOrEmpty())
                     {
-                        return;
+                        break;
                     }
                     //产品模型
                     var productRequestModel = new ProductRequstModel();
@@ -205,7 +205,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
         private async Task UpdateHotSalesProduct()
         {
             var count = await _icsPotStocksRepository.GetIcsPotStockCount();
-            int random = new Random().Next(1, count - 200);
+            int random = new Random().Next(1, Math.Max(count - 200, 1));
             var pots = await _icsPotStocksRepository.GetIcsPotStocks(random, 200);
             var customProducts = await _customProductRepository.GetList(p => p.IsHot == true);
             if (customProducts.IsNullOrEmpty())
@@ -264,7 +264,10 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception($"从数据中心获取到产品数据异常：{ex}\n参数：{productRequestModel.ToJson()}"!);
+                    if (count > 3)
+                    {
+                        throw new Exception($"从数据中心获取到产品数据异常：{ex}\n参数：{productRequestModel.ToJson()}"!, ex);
+                    }
                 }
             } while (count++ <= 3);
             throw new Exception("无法从数据中心获取到产品数据！\n参数：" + productRequestModel.ToJson()!);
