@@ -85,6 +85,11 @@ public class StatisticJobTests(ProgramFixture program)
         robots.Clear();
         try { Assert.False(await JobTable.RunAsync(program.Services, "PushStatisticDataToDingtalk.Month")); }
         finally { robots.AddRange(configured); }
+        foreach (var census in new[] { "bom", "bomItem" }) // a record with no Date: the ERP answers 400
+        {
+            program.WriteData(new { erp = new Dictionary<string, object[]> { [census] = [new { }] } });
+            Assert.False(await JobTable.RunAsync(program.Services, "PushStatisticDataToDingtalk.Month"));
+        }
         Assert.Single(program.Calls("dingtalk"));
     }
 }

@@ -100,9 +100,9 @@ public class RfqStatisticService : IRfqStatisticService
 
             var rfqStatisticSummaryDto = new RfqStatisticSummaryDto();
 
-            var client = new HttpClient();
+            using var client = new HttpClient();
             //获取询盘数统计数据
-            var bomResponse = await client.GetAsync(bomUrl);
+            using var bomResponse = await client.GetAsync(bomUrl);
             if (bomResponse.IsSuccessStatusCode)
             {
                 var bomResultContent = await bomResponse.Content.ReadAsStringAsync();
@@ -113,9 +113,13 @@ public class RfqStatisticService : IRfqStatisticService
                 rfqStatisticSummaryDto.NewCustomerRfqOrderStatistic.Online = bomResult.Data.Records.Sum(r => r.NewCustomerMallInquiryCount);
                 rfqStatisticSummaryDto.NewCustomerRfqOrderStatistic.Offline = bomResult.Data.Records.Sum(r => r.NewCustomerOtherInquiryCount);
             }
+            else
+            {
+                throw new Exception($"获取询盘数统计数据失败：{bomResponse.StatusCode}");
+            }
 
             //获取询报价数量统计数据
-            var backOrdersResponse = await client.GetAsync(backOrdersUrl);
+            using var backOrdersResponse = await client.GetAsync(backOrdersUrl);
             if (backOrdersResponse.IsSuccessStatusCode)
             {
                 var backOrdersResultContent = await backOrdersResponse.Content.ReadAsStringAsync();
@@ -125,6 +129,10 @@ public class RfqStatisticService : IRfqStatisticService
                 rfqStatisticSummaryDto.RfqInquiryStatistic.OutOfStockCount = backOrdersResult.Data.Records.Sum(r => r.NoStockInquiryCount);
                 rfqStatisticSummaryDto.RfqInquiryStatistic.CancelCount = backOrdersResult.Data.Records.Sum(r => r.CancelInquiryItemCount);
                 rfqStatisticSummaryDto.RfqInquiryStatistic.Total = backOrdersResult.Data.Records.Sum(r => r.InquiryItemCount);
+            }
+            else
+            {
+                throw new Exception($"获取询报价数量统计数据失败：{backOrdersResponse.StatusCode}");
             }
 
             //获取线上询盘无货数量统计数据
