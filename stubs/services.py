@@ -4,7 +4,8 @@
 /datacenter/...  ZenleDor data center: attribute/sync, attribute/values, price/stock, products
 /easybom/associate  EasyBom associate search
 /erp/nostock, /erp/merchant/census/customerCensus/getbomstatistic|getbomitemstatistic  LarkErp ERP
-/bing/...  Bing URL submission      /dingtalk/...  DingTalk robot webhook
+/bing/...  Bing URL submission (400 when the data file's bing.apiKey is another key)
+/dingtalk/...  DingTalk robot webhook
 /google/token  Google OAuth token (a token for any service-account assertion; no real sign-in)
 /google/batch  Google Indexing batch (multipart/mixed in and out, one answer per URL notification)
 
@@ -128,6 +129,9 @@ class Handler(BaseHTTPRequestHandler):
             key = "bom" if census.group(1) == "getbomstatistic" else "bomItem"
             return ok({"Data": {"Records": in_range(erp.get(key, []), query["query.startTime"], query["query.endTime"])}})
         if path.startswith("/bing/"):
+            key = d.get("bing", {}).get("apiKey")
+            if key and query.get("apikey") != key:
+                return 400, "application/json", json.dumps({"ErrorCode": 3, "Message": "invalid api key"})
             return ok({"d": None})
         if path.startswith("/dingtalk/"):
             return ok({"errcode": 0, "errmsg": "ok"})

@@ -21,6 +21,11 @@ public class NotificationJobTests(ProgramFixture program)
         Assert.Equal([100, 50], posts.Select(p => p.GetProperty("body").GetProperty("UrlList").GetArrayLength()));
         Assert.Equal(150, posts.SelectMany(p => p.GetProperty("body").GetProperty("UrlList").EnumerateArray()).Select(u => u.GetString()).Distinct().Count());
         Assert.All(await program.Db.Queryable<BingSubmission>().ToListAsync(), b => Assert.Equal(1, b.State));
+
+        program.WriteData(new { bing = new { apiKey = "renewed-key" } }); // Bing answers 400: the row stays for the next run
+        await program.Db.Insertable(new BingSubmission { Url = "https://www.storefront.example/new" }).ExecuteCommandAsync();
+        Assert.False(await JobTable.RunAsync(program.Services, "UploadUrlToBingSubmission"));
+        Assert.Single(await program.Db.Queryable<BingSubmission>().Where(b => b.State == 0).ToListAsync());
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public class BingSubmissionService : IBingSubmissionService
             var bings=await _bingSubmissionRepository.GetNotUploadBingSubmissions();
             if(bings.Count>0)
             {
-                HttpClient http=new HttpClient();
+                using HttpClient http=new HttpClient();
                 var requestUrl=$"{_bingSubmissionConfig.Host}?apikey={_bingSubmissionConfig.ApiKey}";
                 var urls=bings.Select(x=>x.Url).Distinct().ToList();
                 int pageCount=100;
@@ -41,7 +41,8 @@ public class BingSubmissionService : IBingSubmissionService
                 do{
                     model.UrlList=urls.Skip(index*pageCount).Take(pageCount).ToList();
                     StringContent contentB = new StringContent(model.ToJson(), Encoding.UTF8, "application/json");
-                    await http.PostAsync(requestUrl,contentB);
+                    using var response=await http.PostAsync(requestUrl,contentB);
+                    response.EnsureSuccessStatusCode();
                     index++;
                     }while(index*pageCount<urls.Count);
                 bings.ForEach(b=>{
