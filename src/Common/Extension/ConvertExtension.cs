@@ -13,14 +13,15 @@ namespace Common.Extension
         public static int ToInt(this object obj)
         {
             if (obj is Enum) return Convert.ToInt32(obj);
-            if (obj is IConvertible c and not string)
+            if (obj is IConvertible c and not string and not DateTime and not DBNull)
                 try { return Convert.ToInt32(c, CultureInfo.InvariantCulture); } catch (OverflowException) { return 0; }
             return int.TryParse(obj?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var i) ? i : 0;
         }
 
         public static decimal ToDecimal(this object obj)
         {
-            if (obj is IConvertible c and not string and not DateTime) return Convert.ToDecimal(c, CultureInfo.InvariantCulture);
+            if (obj is IConvertible c and not string and not DateTime and not DBNull)
+                try { return Convert.ToDecimal(c, CultureInfo.InvariantCulture); } catch (OverflowException) { return 0; }
             return decimal.TryParse(obj?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0;
         }
 
