@@ -307,7 +307,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
 
                 var lastFilePath = Path.Combine(directoryPath, name + lastFileDate.ToString("MMdd") + ".csv");
 
-                while (File.Exists(lastFilePath))
+                while (lastFileDate > DateTime.Now.AddYears(-1))
                 {
                     File.Delete(lastFilePath);
 
