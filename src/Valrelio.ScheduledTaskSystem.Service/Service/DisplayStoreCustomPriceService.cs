@@ -93,6 +93,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
             catch (Exception e)
             {
                 _logger.LogError(e, e.Message);
+                throw;
             }
             finally
             {
