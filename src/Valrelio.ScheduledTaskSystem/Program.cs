@@ -3,7 +3,7 @@ using Microsoft.Extensions.Hosting;
 using Valrelio.ScheduledTaskSystem;
 
 // 无参数：按 TaskJob 表的计划运行；参数为任务名：立即运行该任务后退出
-var jobName = args.FirstOrDefault(a => !a.StartsWith('-'));
+var jobName = args.Where((a, i) => !a.StartsWith('-') && (i == 0 || !args[i - 1].StartsWith('-') || args[i - 1].Contains('='))).FirstOrDefault();
 if (jobName != null && !JobTable.Jobs.ContainsKey(jobName))
 {
     Console.Error.WriteLine($"Unknown job: {jobName}\nKnown jobs:\n  {string.Join("\n  ", JobTable.Jobs.Keys)}");
