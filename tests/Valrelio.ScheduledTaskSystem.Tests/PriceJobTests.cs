@@ -85,12 +85,12 @@ public class PriceJobTests(ProgramFixture program)
         await program.Db.Insertable(new PopularBrand { Name = "TI" }).ExecuteCommandAsync();
         await program.Db.Insertable(new List<PromotionProduct>
         {
-            new() { ProductID = 1, PartNo = "LM358", MFG = "TI" }, new() { ProductID = 101, PartNo = "NEW1", MFG = "TI" },
+            new() { ProductID = 1, PartNo = "LM358", MFG = "TI" }, new() { ProductID = 101, PartNo = "NEW1", MFG = "TI" }, new() { ProductID = 2, PartNo = "NE555", MFG = "TI" },
             new() { ProductID = 500, PartNo = "X", MFG = "Unpopular" },
         }).ExecuteCommandAsync();
         await program.Db.Insertable(Price(101, "NEW1", DateTime.Now)).ExecuteCommandAsync();
         program.Index("productpriceindex", new ProductPriceIndex { ID_Distributor = "1_New", ProductID = 1, Currency = "EUR", MallQty = 2000,
-            Qty1 = 1, Price1 = 8, Qty2 = 100, Price2 = 6, Qty3 = 1000, Price3 = 4 });
+            Qty1 = 1, Price1 = 8, Qty2 = 100, Price2 = 6, Qty3 = 1000, Price3 = 4 }, new ProductPriceIndex { ID_Distributor = "2_New", ProductID = 2, Qty1 = 1, Price1 = 0 });
         await program.Redis.StringSetAsync("ExchangeRate", """[{"Currency":"USD","Rate":8,"ExcuteTime":"2020-01-01"},{"Currency":"EUR","Rate":10,"ExcuteTime":"2020-01-01"}]""");
         await program.Redis.StringSetAsync("PriceFormula", """[{"ECOTag":"<","EPValue":1000,"Qty1":1,"Rate1":1.2,"Qty2":10,"Rate2":1.1,"Qty3":100,"Rate3":1}]""");
         var octopart = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "platform/Octopart")).FullName;
@@ -100,7 +100,8 @@ public class PriceJobTests(ProgramFixture program)
         await program.Run("GeneratePromotionData");
 
         var prices = (await program.Db.Queryable<TPrice>().ToListAsync()).ToDictionary(t => t.ProductID!.Value);
-        Assert.Equal([1, 101], prices.Keys.Order());
+        Assert.Equal([1, 2, 101], prices.Keys.Order());
+        Assert.Null(prices[2].PriceUSD1); // its only break has no price
         // productpriceindex, EUR to USD at 10/8; each column the first break at or above it; 10000 is 1000's lowered by 4–6 %
         Assert.Equal((10M, 7.5M, 7.5M, 5M), (prices[1].PriceUSD1!.Value, prices[1].PriceUSD2!.Value, prices[1].PriceUSD3!.Value, prices[1].PriceUSD4!.Value));
         Assert.InRange(prices[1].PriceUSD5!.Value, Math.Round(5 / 1.06M, 4), Math.Round(5 / 1.04M, 4));
@@ -112,7 +113,7 @@ public class PriceJobTests(ProgramFixture program)
         foreach (var platform in new[] { "Octopart", "Oemstrade", "Digipart" })
         {
             var feed = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, $"platform/{platform}/VALRELIO_{platform}_{DateTime.Now:MMdd}.csv"));
-            Assert.Equal(3, feed.Length);
+            Assert.Equal(4, feed.Length);
             Assert.Contains("VALRELIO", feed[1]);
             Assert.Contains("LM358,TI", feed[1]);
         }

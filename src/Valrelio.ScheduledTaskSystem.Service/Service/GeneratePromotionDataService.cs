@@ -107,7 +107,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
 
                             await _commonService.CalcProductGrads(product, priceObject, priceFormulaList, baseToTargetExchangeRate, currencyExchangeRate, 4);
 
-                            var gradsList = product.GradsList;
+                            var gradsList = product.GradsList ?? new List<PriceGradsDto>();
 
                             var p1 = gradsList.FirstOrDefault(a => a.Qty >= 1);
                             var p10 = gradsList.FirstOrDefault(a => a.Qty >= 10);
