@@ -1,6 +1,7 @@
 using Valrelio.ElasticSearch.Model;
 using Valrelio.ScheduledTaskSystem.Model.Config;
 using Valrelio.ScheduledTaskSystem.Repository.IRepository;
+using Valrelio.ScheduledTaskSystem.Service.IService;
 using MapsterMapper;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -9,13 +10,13 @@ using ServiceStack;
 
 namespace Valrelio.ScheduledTaskSystem.Service.Service
 {
-    public class CopyCrawlerService : Valrelio.ScheduledTaskSystem.Service.IService.ICopyCrawlerService
+    public class CopyCrawlerService : ICopyCrawlerService
     {
         private readonly ILogger<CopyCrawlerService> _logger;
         private readonly ElasticClient _elasticsearchClient;
         private readonly ICrawlerRepository _crawlerRepository;
         private readonly CopyCrawlerConfig _copyCrawlerConfig;
-        private readonly global::MapsterMapper.IMapper _mapper;
+        private readonly IMapper _mapper;
 
         public CopyCrawlerService(ILogger<CopyCrawlerService> logger, ElasticClient elasticsearchClient, ICrawlerRepository crawlerRepository, IOptions<CopyCrawlerConfig> copyCrawlerConfig, IMapper mapper)
         {

@@ -1,11 +1,12 @@
 using Valrelio.ScheduledTaskSystem.Model.Entity.JAKMS_New;
 using Valrelio.ScheduledTaskSystem.Repository;
 using Valrelio.ScheduledTaskSystem.Repository.IRepository;
+using Valrelio.ScheduledTaskSystem.Service.IService;
 using Microsoft.Extensions.Logging;
 
 namespace Valrelio.ScheduledTaskSystem.Service.Service
 {
-    public class DataCenterExceptionStatisticService : Valrelio.ScheduledTaskSystem.Service.IService.IDataCenterExceptionStatisticService
+    public class DataCenterExceptionStatisticService : IDataCenterExceptionStatisticService
     {
         private readonly ILogger<DataCenterExceptionStatisticService> _logger;
         private readonly StoreDbContext _dbContext;

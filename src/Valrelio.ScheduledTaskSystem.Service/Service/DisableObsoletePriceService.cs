@@ -1,9 +1,10 @@
 using Valrelio.ScheduledTaskSystem.Repository.IRepository;
+using Valrelio.ScheduledTaskSystem.Service.IService;
 using Microsoft.Extensions.Logging;
 
 namespace Valrelio.ScheduledTaskSystem.Service.Service
 {
-    public class DisableObsoletePriceService : Valrelio.ScheduledTaskSystem.Service.IService.IDisableObsoletePriceService
+    public class DisableObsoletePriceService : IDisableObsoletePriceService
     {
         private readonly ILogger<DisableObsoletePriceService> _logger;
         private readonly ICustomPriceRepository _customPriceRepository;
@@ -19,7 +20,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
             try
             {
                 var rows = await _customPriceRepository.DisableCustomPriceOverLastDay();
-                _logger.LogInformation("执行任务{taskName}成功: {count}条!", nameof(Valrelio.ScheduledTaskSystem.Service.IService.IDisableObsoletePriceService.DisableObsoletePrice), rows);
+                _logger.LogInformation("执行任务{taskName}成功: {count}条!", nameof(IDisableObsoletePriceService.DisableObsoletePrice), rows);
             }
             catch (Exception e)
             {

@@ -115,7 +115,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                             var p1000 = gradsList.FirstOrDefault(a => a.Qty >= 1000);
                             var p10000 = gradsList.FirstOrDefault(a => a.Qty >= 10000);
 
-                            decimal randomIncreasePrice = (decimal)new Random(System.Guid.NewGuid().GetHashCode()).Next(4, 7) / 100;
+                            decimal randomIncreasePrice = (decimal)new Random(Guid.NewGuid().GetHashCode()).Next(4, 7) / 100;
 
                             if (p1 != null)
                             {
@@ -157,19 +157,19 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
 
                     if (tprice.Qty == null || tprice.Qty == 0)
                     {
-                        tprice.Qty = new Random(System.Guid.NewGuid().GetHashCode()).Next(50, 500);
+                        tprice.Qty = new Random(Guid.NewGuid().GetHashCode()).Next(50, 500);
                     }
                     else if (tprice.Qty >= 10000)
                     {
-                        tprice.Qty = tprice.Qty.ToInt() + new Random(System.Guid.NewGuid().GetHashCode()).Next(500, 1001);
+                        tprice.Qty = tprice.Qty.ToInt() + new Random(Guid.NewGuid().GetHashCode()).Next(500, 1001);
                     }
                     else if (tprice.Qty >= 1000)
                     {
-                        tprice.Qty = tprice.Qty.ToInt() + new Random(System.Guid.NewGuid().GetHashCode()).Next(50, 501);
+                        tprice.Qty = tprice.Qty.ToInt() + new Random(Guid.NewGuid().GetHashCode()).Next(50, 501);
                     }
                     else
                     {
-                        tprice.Qty = tprice.Qty.ToInt() + new Random(System.Guid.NewGuid().GetHashCode()).Next(50, 101);
+                        tprice.Qty = tprice.Qty.ToInt() + new Random(Guid.NewGuid().GetHashCode()).Next(50, 101);
                     }
 
                     tpriceList.Add(tprice);

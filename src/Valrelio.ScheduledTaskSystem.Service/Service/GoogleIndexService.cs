@@ -59,7 +59,7 @@ public class GoogleIndexService : IGoogleIndexService
                     batch.Queue<PublishUrlNotificationResponse>(
                         new UrlNotificationsResource.PublishRequest(googleIndexingApiClientService, urlNotification),
                         delegate(PublishUrlNotificationResponse response, RequestError error, int i,
-                            System.Net.Http.HttpResponseMessage message)
+                            HttpResponseMessage message)
                         {
                             notificationResponses.Add(response);
                         });

@@ -12,6 +12,7 @@ using SqlSugar;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Valrelio.ScheduledTaskSystem.Service.Service
@@ -76,7 +77,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
 
                         if (bomProduct != null)
                         {
-                            noStockProduct.State = Valrelio.ScheduledTaskSystem.Model.Enum.DailyNoStockProductState.CurCanRecommendImpSpecial;
+                            noStockProduct.State = DailyNoStockProductState.CurCanRecommendImpSpecial;
                             noStockProduct.ProductId = bomProduct.PID ?? 0;
 
                             recommendedSpecialProducts.Add(new StockFilter()
@@ -84,7 +85,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                                 ProductID = bomProduct.PID ?? 0,
                                 PartNo = bomProduct.PartNo,
                                 MFG = bomProduct.MFG,
-                                LinkUrl = Common.Util.UrlUtil.GetUrl(new Valrelio.ScheduledTaskSystem.Model.Entity.JAKMS_New.Product()
+                                LinkUrl = Common.Util.UrlUtil.GetUrl(new Product()
                                 {
                                     ProductID = bomProduct.PID ?? 0,
                                     PartNo = bomProduct.PartNo,
@@ -157,20 +158,20 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 // 替换内容：超链接
                 string urlElement = " <a href='{0}'>{1}</a> ";
 
-                System.Text.RegularExpressions.Regex keywordRegex = new("[\\+\\-\\(\\)\\{\\}\\$\\*\\\\\\[\\]\\.\\?\\^\\|]");
+                Regex keywordRegex = new("[\\+\\-\\(\\)\\{\\}\\$\\*\\\\\\[\\]\\.\\?\\^\\|]");
                 productDescriptionKeywordList.Where(pdk =>
                 {
                     // 关键词：如果含有特殊字符需要在前面加转义符
                     string keyword = keywordRegex.Replace(pdk.Keyword, match => @$"\{match.Value}");
                     // 不区分大小写
-                    return System.Text.RegularExpressions.Regex.IsMatch(description, string.Format(pattern, keyword), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    return Regex.IsMatch(description, string.Format(pattern, keyword), RegexOptions.IgnoreCase);
                 }).ToList().ForEach(k =>
                 {
                     string keyword = keywordRegex.Replace(k.Keyword, match => @$"\{match.Value}");
-                    System.Text.RegularExpressions.Regex regex = new(string.Format(pattern, keyword), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    Regex regex = new(string.Format(pattern, keyword), RegexOptions.IgnoreCase);
                     string urlEle = string.Format(urlElement, k.RelatedUrl, keyword);
 
-                    if (!System.Text.RegularExpressions.Regex.IsMatch(description, urlEle))
+                    if (!Regex.IsMatch(description, urlEle))
                     {
                         // 替换超链接
                         description = regex.Replace(description, string.Format(urlElement, k.RelatedUrl, k.Keyword), 1);

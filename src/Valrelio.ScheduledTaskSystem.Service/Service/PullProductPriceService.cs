@@ -97,7 +97,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                         priceIndex.MallQty = aaa.Stock;
                         priceIndex.Currency = !string.IsNullOrEmpty(aaa.Currency)
                            ? aaa.Currency
-                           : Model.Enum.Currency.USD.ToString();
+                           : Currency.USD.ToString();
 
                         priceIndex.CreateTime = DateTime.Now;
                         priceIndex.IsEnabled = !priceFilterList.Exists(x => x.ProductID == aaa.PID);
