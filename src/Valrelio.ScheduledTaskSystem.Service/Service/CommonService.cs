@@ -108,11 +108,11 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
             {
                 var fromCurrencyExchangeRateObj = exchangeRateList.FirstOrDefault(a => a.Currency == fromCurrency);
                 var toCurrencyExchangeRateObj = exchangeRateList.FirstOrDefault(a => a.Currency == toCurrency);
-                var exchangeRate2 = toCurrencyExchangeRateObj == null ? 0 : DateTime.Now > toCurrencyExchangeRateObj.ExcuteTime.ToDateTime() ? toCurrencyExchangeRateObj.Rate.ToDecimal() : toCurrencyExchangeRateObj.LastRate.ToDecimal();
-                if (fromCurrencyExchangeRateObj != null && toCurrencyExchangeRateObj!=null && exchangeRate2.ToDecimal() != 0)
+                var toCurrencyExchangeRate = toCurrencyExchangeRateObj == null ? 0 : DateTime.Now > toCurrencyExchangeRateObj.ExcuteTime.ToDateTime() ? toCurrencyExchangeRateObj.Rate.ToDecimal() : toCurrencyExchangeRateObj.LastRate.ToDecimal();
+                if (fromCurrencyExchangeRateObj != null && toCurrencyExchangeRateObj!=null && toCurrencyExchangeRate.ToDecimal() != 0)
                 {
-                    var exchangeRate1 = DateTime.Now > fromCurrencyExchangeRateObj.ExcuteTime.ToDateTime() ? fromCurrencyExchangeRateObj.Rate.ToDecimal() : fromCurrencyExchangeRateObj.LastRate.ToDecimal();
-                    exchangeRate = exchangeRate1.ToDecimal() / exchangeRate2.ToDecimal();
+                    var fromCurrencyExchangeRate = DateTime.Now > fromCurrencyExchangeRateObj.ExcuteTime.ToDateTime() ? fromCurrencyExchangeRateObj.Rate.ToDecimal() : fromCurrencyExchangeRateObj.LastRate.ToDecimal();
+                    exchangeRate = fromCurrencyExchangeRate.ToDecimal() / toCurrencyExchangeRate.ToDecimal();
                 }
             }
             return exchangeRate;

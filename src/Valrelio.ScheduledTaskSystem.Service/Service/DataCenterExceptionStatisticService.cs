@@ -24,16 +24,16 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 //统计昨天数据
                 var startTime = DateTime.Now.AddDays(-1).Date;
                 //查询是否统计过
-                var res = await _dbContext.DataCenterErrorStatistic.GetFirstAsync(d => d.StatisticDate == startTime);
+                var statistic = await _dbContext.DataCenterErrorStatistic.GetFirstAsync(d => d.StatisticDate == startTime);
                 //统计昨天接口未返回次数
-                int res2 = await _dbContext.ExceptionLog.CountAsync(e => e.Message.Trim() == "接口未返回数据" && e.CreateTime >= startTime && e.CreateTime < startTime.AddDays(1));
-                if (res != null)
+                int errorCount = await _dbContext.ExceptionLog.CountAsync(e => e.Message.Trim() == "接口未返回数据" && e.CreateTime >= startTime && e.CreateTime < startTime.AddDays(1));
+                if (statistic != null)
                 {
                     //更新数据
-                    res.ErrorCount = res2;
-                    res.UpdateTime = DateTime.Now;
+                    statistic.ErrorCount = errorCount;
+                    statistic.UpdateTime = DateTime.Now;
                 }
-                await _dbContext.DataCenterErrorStatistic.InsertOrUpdateAsync(res ?? new DataCenterErrorStatistic { StatisticDate = startTime, ErrorCount = res2, CreateTime = DateTime.Now });
+                await _dbContext.DataCenterErrorStatistic.InsertOrUpdateAsync(statistic ?? new DataCenterErrorStatistic { StatisticDate = startTime, ErrorCount = errorCount, CreateTime = DateTime.Now });
             }
             catch (Exception)
             {

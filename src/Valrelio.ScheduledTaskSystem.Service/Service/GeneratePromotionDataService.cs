@@ -298,7 +298,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 var name = argument.OwnSite + "_" + argument.Platform + "_";
                 fileName = $"{name}{DateTime.Now.ToString("MMdd")}.csv";
 
-                var _csvConfiguration = new CsvConfiguration
+                var csvConfiguration = new CsvConfiguration
                 {
                     StreamWriterFunc = (stream) => new StreamWriter(stream, Encoding.UTF8)
                 };
@@ -319,7 +319,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
 
                 if (ds.Rows.Count > 0)
                 {
-                    await MiniExcel.SaveAsAsync(filePath, ds, excelType: ExcelType.CSV, configuration: _csvConfiguration, overwriteFile: true);
+                    await MiniExcel.SaveAsAsync(filePath, ds, excelType: ExcelType.CSV, configuration: csvConfiguration, overwriteFile: true);
                 }
             }
         }

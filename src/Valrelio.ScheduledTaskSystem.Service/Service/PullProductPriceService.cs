@@ -81,42 +81,42 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
 
                     var pids = prices.Select(a => a.PID.GetValueOrDefault()).ToList();
                     var priceFilterList = await _productPriceRepository.GetPriceFilterListByProductIds(pids);
-                    prices.ForEach(aaa =>
+                    prices.ForEach(stockPrice =>
                     {
-                        if (filteredBrandList.Contains(aaa.MFGID.ToInt()))
+                        if (filteredBrandList.Contains(stockPrice.MFGID.ToInt()))
                         {
                             return;
                         }
                         ProductPriceIndex priceIndex = new ProductPriceIndex();
-                        priceIndex.ID_Distributor = (aaa.PID.ToString() + "_New");
-                        priceIndex.ProductID = aaa.PID.GetValueOrDefault();
+                        priceIndex.ID_Distributor = (stockPrice.PID.ToString() + "_New");
+                        priceIndex.ProductID = stockPrice.PID.GetValueOrDefault();
                         priceIndex.Distributor = "New";
-                        priceIndex.PartNo = aaa.MFGPartNo;//原厂料号映射PartNo
-                        priceIndex.MFG = aaa.MFG;
-                        priceIndex.MFGID = aaa.MFGID;
-                        priceIndex.MallQty = aaa.Stock;
-                        priceIndex.Currency = !string.IsNullOrEmpty(aaa.Currency)
-                           ? aaa.Currency
+                        priceIndex.PartNo = stockPrice.MFGPartNo;//原厂料号映射PartNo
+                        priceIndex.MFG = stockPrice.MFG;
+                        priceIndex.MFGID = stockPrice.MFGID;
+                        priceIndex.MallQty = stockPrice.Stock;
+                        priceIndex.Currency = !string.IsNullOrEmpty(stockPrice.Currency)
+                           ? stockPrice.Currency
                            : Currency.USD.ToString();
 
                         priceIndex.CreateTime = DateTime.Now;
-                        priceIndex.IsEnabled = !priceFilterList.Exists(x => x.ProductID == aaa.PID);
+                        priceIndex.IsEnabled = !priceFilterList.Exists(x => x.ProductID == stockPrice.PID);
                         var t = priceIndex.GetType();
-                        if (!aaa.StepPrice.IsNullOrEmpty())
+                        if (!stockPrice.StepPrice.IsNullOrEmpty())
                         {
                             decimal? lastPrice = 0, lastGrossPrice = 0;
                             Random rnd = new Random(Guid.NewGuid().GetHashCode());
                             decimal cNum = rnd.Next(4, 6);
                             decimal OFFSET_RATE = cNum / 100;
-                            for (int i = 0; i < aaa.StepPrice.Count; i++)
+                            for (int i = 0; i < stockPrice.StepPrice.Count; i++)
                             {
                                 if (i < 8)
                                 {
                                     decimal? cPrice = 0;
-                                    t.GetProperty("Qty" + (i + 1).ToString()).SetValue(priceIndex, aaa.StepPrice[i].Qty);
+                                    t.GetProperty("Qty" + (i + 1).ToString()).SetValue(priceIndex, stockPrice.StepPrice[i].Qty);
                                     // 应用毛利率到原价格，然后应用偏移率
                                     cPrice = decimal.Round(
-                                        aaa.StepPrice[i].Price.ToDecimal() * (1 + grossMargin),
+                                        stockPrice.StepPrice[i].Price.ToDecimal() * (1 + grossMargin),
                                         5, MidpointRounding.AwayFromZero);
                                     var grossPrice = cPrice;
 

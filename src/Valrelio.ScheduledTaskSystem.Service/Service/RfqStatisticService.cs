@@ -25,7 +25,7 @@ public class RfqStatisticService : IRfqStatisticService
     private readonly IMapper _mapper;
     private readonly ICommonService _commonService;
     private readonly IReferrerRecordRepository _referrerRecordRepository;
-    private readonly string _larkErpApi;
+    private readonly string _larkErpApiUrl;
     public RfqStatisticService(ILogger<RfqStatisticService> logger, IRfqOrderRepository rfqOrderRepository,
         IOptions<List<DingtalkRobot>> dingtalkRobotOptions, IMapper mapper, IStatisticRepository statisticRepository,
         ICommonService commonService, IReferrerRecordRepository referrerRecordRepository, Microsoft.Extensions.Configuration.IConfiguration configuration)
@@ -37,7 +37,7 @@ public class RfqStatisticService : IRfqStatisticService
         _statisticRepository = statisticRepository;
         _commonService = commonService;
         _referrerRecordRepository = referrerRecordRepository;
-        _larkErpApi = configuration["LarkErpApi"];
+        _larkErpApiUrl = configuration["LarkErpApi"];
     }
 
     public async Task GenerateStatisticalDataDaily()
@@ -92,8 +92,8 @@ public class RfqStatisticService : IRfqStatisticService
             addTime = currentDateTime.AddDays(1 - curDayOfWeek);
             var statisticEndTime = addTime.Date;
 
-            var bomUrl = $"{_larkErpApi}merchant/census/customerCensus/getbomstatistic";
-            var backOrdersUrl = $"{_larkErpApi}merchant/census/customerCensus/getbomitemstatistic";
+            var bomUrl = $"{_larkErpApiUrl}merchant/census/customerCensus/getbomstatistic";
+            var backOrdersUrl = $"{_larkErpApiUrl}merchant/census/customerCensus/getbomitemstatistic";
 
             bomUrl += $"?query.pageIndex=1&query.pageSize=31&query.startTime={statisticStartTime}&query.endTime={statisticEndTime}";
             backOrdersUrl += $"?query.pageIndex=1&query.pageSize=31&query.startTime={statisticStartTime}&query.endTime={statisticEndTime}";
