@@ -191,7 +191,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                             //插入ES
                             await _elasticsearchClient.IndexAsync(item, i => i.Index("AccessStatisticsIndex".ToLowerInvariant()));
                             //插入爬虫记录库CrawlerList
-                            if (AutoAddCrawler && MaxVisitsPerIPDay > 0 && item.Count.ToInt() > MaxVisitsPerIPDay)
+                            if (AutoAddCrawler && MaxVisitsPerIPDay > 0 && item.Count > MaxVisitsPerIPDay)
                             {
                                 var crawler = await _crawlerRepository.GetFirstCrawler(a => a.IP == ip || a.IP == ip3 || a.IP == ip2);
                                 if (crawler == null)

@@ -99,9 +99,9 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
             {
                 var toCurrencyExchangeRateObj = exchangeRateList.FirstOrDefault(a => a.Currency == toCurrency);
                 var toCurrencyExchangeRate = toCurrencyExchangeRateObj == null ? 0 : DateTime.Now > toCurrencyExchangeRateObj.ExcuteTime.ToDateTime() ? toCurrencyExchangeRateObj.Rate.ToDecimal() : toCurrencyExchangeRateObj.LastRate.ToDecimal();
-                if (toCurrencyExchangeRateObj != null && toCurrencyExchangeRate.ToDecimal() != 0)
+                if (toCurrencyExchangeRateObj != null && toCurrencyExchangeRate != 0)
                 {
-                    exchangeRate =  1 / toCurrencyExchangeRate.ToDecimal();
+                    exchangeRate =  1 / toCurrencyExchangeRate;
                 }
             }
             if (fromCurrency != Currency.RMB.ToString() && toCurrency != Currency.RMB.ToString())
@@ -109,10 +109,10 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 var fromCurrencyExchangeRateObj = exchangeRateList.FirstOrDefault(a => a.Currency == fromCurrency);
                 var toCurrencyExchangeRateObj = exchangeRateList.FirstOrDefault(a => a.Currency == toCurrency);
                 var toCurrencyExchangeRate = toCurrencyExchangeRateObj == null ? 0 : DateTime.Now > toCurrencyExchangeRateObj.ExcuteTime.ToDateTime() ? toCurrencyExchangeRateObj.Rate.ToDecimal() : toCurrencyExchangeRateObj.LastRate.ToDecimal();
-                if (fromCurrencyExchangeRateObj != null && toCurrencyExchangeRateObj!=null && toCurrencyExchangeRate.ToDecimal() != 0)
+                if (fromCurrencyExchangeRateObj != null && toCurrencyExchangeRateObj!=null && toCurrencyExchangeRate != 0)
                 {
                     var fromCurrencyExchangeRate = DateTime.Now > fromCurrencyExchangeRateObj.ExcuteTime.ToDateTime() ? fromCurrencyExchangeRateObj.Rate.ToDecimal() : fromCurrencyExchangeRateObj.LastRate.ToDecimal();
-                    exchangeRate = fromCurrencyExchangeRate.ToDecimal() / toCurrencyExchangeRate.ToDecimal();
+                    exchangeRate = fromCurrencyExchangeRate / toCurrencyExchangeRate;
                 }
             }
             return exchangeRate;
@@ -150,9 +150,8 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
             {
                 gradsList.ForEach(a =>
                 {
-                    var dbdecimals = 10;
                     a.OPrice = a.Price;
-                    a.Price = decimal.Round((a.Price * product.Discount / dbdecimals).ToDecimal(), decimals, MidpointRounding.AwayFromZero);
+                    a.Price = decimal.Round((a.Price * product.Discount / 10).ToDecimal(), decimals, MidpointRounding.AwayFromZero);
                 });
             }
 

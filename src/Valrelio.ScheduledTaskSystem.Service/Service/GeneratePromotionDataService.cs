@@ -194,13 +194,6 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 return result;
             }
 
-            productIds = productIds.Where(a => true).ToList();
-
-            if (productIds.IsNullOrEmpty())
-            {
-                return result;
-            }
-
             var productPrice = await _elasticsearchClient.SearchAsync<ProductPriceIndex>(p =>
                 p.Index("ProductPriceIndex".ToLowerInvariant()).Query(a =>
                     a.Terms(tms =>
@@ -216,9 +209,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 return result;
             }
 
-                var customPrice = await _customPriceRepository.GetByIds(productIds);
-
-                var customPriceList = customPrice;
+                var customPriceList = await _customPriceRepository.GetByIds(productIds);
 
                 productIds.ForEach(productId =>
                 {

@@ -88,7 +88,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                             return;
                         }
                         ProductPriceIndex priceIndex = new ProductPriceIndex();
-                        priceIndex.ID_Distributor = (stockPrice.PID.ToString() + "_New");
+                        priceIndex.ID_Distributor = stockPrice.PID.ToString() + "_New";
                         priceIndex.ProductID = stockPrice.PID.GetValueOrDefault();
                         priceIndex.Distributor = "New";
                         priceIndex.PartNo = stockPrice.MFGPartNo;//原厂料号映射PartNo
@@ -153,15 +153,15 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                          )
                      ));
                 // 删除过滤的品牌数据
-                var response = (await _elasticSearchClient.DeleteByQueryAsync<ProductPriceIndex>(s =>
+                await _elasticSearchClient.DeleteByQueryAsync<ProductPriceIndex>(s =>
                     s.Index("ProductPriceIndex".ToLowerInvariant())
                      .Query(q => q.Terms(t => t.Field(f => f.MFGID).Terms(filteredBrandList)))
-                    )).Total;
+                    );
                 // 追加根据MFGID无法匹配的（不属于经销商型号的）
-                var res = (await _elasticSearchClient.DeleteByQueryAsync<ProductPriceIndex>(s =>
+                await _elasticSearchClient.DeleteByQueryAsync<ProductPriceIndex>(s =>
                     s.Index("ProductPriceIndex".ToLowerInvariant())
                      .Query(q => !q.Exists(e => e.Field("MFGID")))
-                    )).Total;
+                    );
             }
             catch (Exception ex)
             {

@@ -266,11 +266,11 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                 {
                     if (count > 3)
                     {
-                        throw new Exception($"从数据中心获取到产品数据异常：{ex}\n参数：{productRequestModel.ToJson()}"!, ex);
+                        throw new Exception($"从数据中心获取到产品数据异常：{ex}\n参数：{productRequestModel.ToJson()}", ex);
                     }
                 }
             } while (count++ <= 3);
-            throw new Exception("无法从数据中心获取到产品数据！\n参数：" + productRequestModel.ToJson()!);
+            throw new Exception("无法从数据中心获取到产品数据！\n参数：" + productRequestModel.ToJson());
         }
     }
 }
