@@ -2,6 +2,7 @@ using Valrelio.ScheduledTaskSystem.Repository.IRepository;
 using Valrelio.ScheduledTaskSystem.Repository.Repository;
 using Microsoft.Extensions.Logging;
 using Valrelio.ScheduledTaskSystem.Model.Entity;
+using Valrelio.ScheduledTaskSystem.Model.Enum;
 using Valrelio.ScheduledTaskSystem.Service.IService;
 
 namespace Valrelio.ScheduledTaskSystem.Service.Service
@@ -59,7 +60,7 @@ namespace Valrelio.ScheduledTaskSystem.Service.Service
                             ProductID = order.ProductID.Value,
                             PartNo = x.PartNo,
                             MFG = x.MFG,
-                            PriceModel = 1,
+                            PriceModel = (int)PriceModelEnum.Formula,
                             BaseQty = x.BaseQTY,
                             BasePrice = basePrice,
                             Currency = x.CurrencyName,

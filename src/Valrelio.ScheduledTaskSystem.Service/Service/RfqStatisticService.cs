@@ -75,7 +75,7 @@ public class RfqStatisticService : IRfqStatisticService
 
             //获取统计时间范围
             var currentDateTime = DateTime.Now;
-            var curDayOfWeek = statisticPeriodType == StatisticPeriodTypeEnum.Month ? currentDateTime.Day : currentDateTime.DayOfWeek.ToInt() == 0 ? 7 : currentDateTime.DayOfWeek.ToInt();
+            var curDayOfWeek = statisticPeriodType == StatisticPeriodTypeEnum.Month ? currentDateTime.Day : currentDateTime.DayOfWeek == DayOfWeek.Sunday ? 7 : currentDateTime.DayOfWeek.ToInt();
             DateTime addTime, statisticStartTime;
             if (statisticPeriodType == StatisticPeriodTypeEnum.Month)
             {
